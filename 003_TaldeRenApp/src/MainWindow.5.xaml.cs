@@ -1,0 +1,45 @@
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Drawing;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Shell;
+using TaldeRen.ASR;
+using TaldeRen.Audio;
+using TaldeRen.Core;
+using Rectangle = System.Windows.Shapes.Rectangle;
+
+namespace TaldeRen.App;
+
+public partial class MainWindow : Window
+{
+    private static long ReadInt64(string name, ref be c) => c.c.TryGetProperty(name, out var v) ? v.GetInt64() : 0L;
+
+    private void ToggleListenCommand() => ExecuteDesktopCommand("听译开关");
+    private void GlobalListenCommand() => ExecuteDesktopCommand("全局听译");
+    private void ToggleSpeakCommand() => ExecuteDesktopCommand("语音翻译开关");
+    private void ShowTranscriptLogs()
+    {
+        ShowMainWindow();
+        TranscriptLogsClick(this, new RoutedEventArgs());
+    }
+
+    private sealed class GlossaryChoice
+    {
+        public GlossaryChoice(GlossaryDefinition definition) => Definition = definition;
+
+        public GlossaryDefinition Definition { get; }
+
+        public override string ToString()
+        {
+            var definition = Definition;
+            if (definition is null) return UiLanguage.T("", null);
+            return definition.Id.StartsWith("cs2-", StringComparison.Ordinal) ? UiLanguage.T(definition.Name, null) : definition.Name;
+        }
+    }
+
+    private sealed record VoiceChoice(int Id, string Label) { public override string ToString() { if (Label.StartsWith("flux-", StringComparison.Ordinal)) { var core = Label[5..Label.LastIndexOf('-')]; return core.Length is 0 ? Label : char.ToUpperInvariant(core[0]) + core[1..]; } return Label; } }
+    private sealed record CaptionView(string Original, string Translated, string Direction);
+}
