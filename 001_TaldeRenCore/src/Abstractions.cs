@@ -27,7 +27,7 @@ public interface ITimedAudioOutput : IAudioOutput
     Task PlayAsync(SynthesizedAudio audio, CancellationToken token, Action playbackSubmitted);
 }
 public interface IVoiceActivityDetector { bool IsSpeech(AudioFrame frame); }
-public enum AudioHealth { Idle, Starting, NoFrames, LowInput, WaitingForText, Receiving }
+public enum AudioHealth { Stopped, Checking, NoCapture, Silent, Degraded, Normal }
 public interface IAsrProviderFactory { IStreamingAsrProvider Create(); }
 public interface ITranslationEngine : IAsyncDisposable
 {
