@@ -35,7 +35,7 @@ public static class LocalVadTest
             double energy=0;
             for(var i=0;i<pcm.Length;i+=2){var v=BinaryPrimitives.ReadInt16LittleEndian(pcm.AsSpan(i))/32768.0;energy+=v*v;}
             totalEnergy+=energy;pending.Enqueue((index++,energy));totalFrames++;
-            foreach(var frame in filter.Push(new AudioFrame(pcm,index-1,DateTimeOffset.UnixEpoch),final:false))
+            foreach(var frame in filter.Push(new AudioFrame(pcm,index-1,DateTimeOffset.UnixEpoch),suppress:false))
             {
                 // Queued frames older than the emitted sequence were skipped by the filter.
                 while(pending.Count>0&&pending.Peek().Sequence<frame.Sequence){if(pending.Dequeue().Energy>0)nonzeroRemoved++;}

@@ -290,8 +290,8 @@ public partial class MainWindow : Window
             SetControls(); SpeakStatus.Text = "正在准备翻译与在线语音服务…"; SpeakFrameLatency.Text = "延时：等待音频"; SpeakPhraseLatency.Text = "等待本轮翻译与合成耗时…";
             speakTask = RunLaneAsync(options, LanguageCode(SpeakFrom), LanguageCode(SpeakTo),
                 (writer, tok) => physicalInput.Id is null
-                    ? AudioCaptureService.CaptureDefaultAsync(writer, tok, CaptureKind.Microphone)
-                    : AudioCaptureService.CaptureAsync(physicalInput.Id, writer, tok, CaptureKind.Microphone),
+                    ? new AudioCaptureService(log, speakMetrics).RunAsync(CaptureKind.Microphone, null, writer, tok)
+                    : new AudioCaptureService(log, speakMetrics).RunAsync(CaptureKind.Microphone, physicalInput.Id, writer, tok),
                 SpeakHistory, SpeakPartial, SpeakStatus, SpeakFrameLatency, SpeakPhraseLatency,
                 new WasapiAudioOutput(virtualOutput.Id, lowLatency ? 40 : 80), speaking.Token,
                 (SpeakVoice.SelectedItem as VoiceChoice)?.Id ?? 0, SelectedQwen(), SelectedDeepgram(), SelectedSoniox());
@@ -331,10 +331,10 @@ public partial class MainWindow : Window
     {
         string stage = timing.Stage switch
         {
-            TranslationStage.TranslationReady => "定稿→译文就绪",
+            TranslationStage.SubtitleReady => "定稿→译文就绪",
             TranslationStage.SpeechReady => "定稿→语音就绪",
             TranslationStage.TtsFirstPacket => "定稿→TTS 首包",
-            TranslationStage.PlaybackCompleted => "定稿→接收与播放完成（含播放时长）",
+            TranslationStage.StreamingCompleted => "定稿→接收与播放完成（含播放时长）",
             _ => "定稿→播放提交"
         };
         string details = timing.Synthesis is { } synthesis ? $" · TTS {synthesis.TotalMilliseconds:F0} ms" : "";

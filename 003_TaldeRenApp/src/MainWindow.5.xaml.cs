@@ -15,7 +15,7 @@ namespace TaldeRen.App;
 
 public partial class MainWindow : Window
 {
-    private static long ReadInt64(string name, ref be c) => c.c.TryGetProperty(name, out var v) ? v.GetInt64() : 0L;
+    private static long ReadInt64(string name, ref JsonElement c) => c.TryGetProperty(name, out var v) ? v.GetInt64() : 0L;
 
     private void ToggleListenCommand() => ExecuteDesktopCommand("听译开关");
     private void GlobalListenCommand() => ExecuteDesktopCommand("全局听译");

@@ -43,8 +43,8 @@ public partial class MainWindow : Window
     /// Starts three thread-pool tasks that share linked.Token: capture fills the queue, recognition
     /// drains it, and translations renders finals. The caller owns linked and must cancel it to
     /// stop all three. The returned runtime holds the tasks so the caller can await them. The
-    /// history, status and latency controls are per lane, while partial and the overlay are shared
-    /// by both lanes.
+    /// history, partial, status and latency controls are per lane, while the overlay is shared
+    /// by both lanes. Every final result goes through Filter into the lane's journal session.
     /// </summary>
     private SpeechLaneRuntime StartSpeechLane(
         string source,
@@ -54,13 +54,17 @@ public partial class MainWindow : Window
         SpeechTranslationEngine engine,
         CancellationTokenSource linked,
         ListBox history,
+        TextBlock partial,
         TextBlock status,
         TextBlock phraseLatency,
         TextBlock frameLatency,
         bool isListeningLane,
         DeveloperMetrics metrics,
+        string journal,
         IAudioOutput? output = null,
-        bool revealFirstCaption = false)
+        bool revealFirstCaption = false,
+        PlaybackGate? gate = null,
+        int speaker = 0)
     {
         // If frames arrive at the 250 Hz noted below, 192 frames is about 768 ms of audio. With
         // FullMode.Wait the capture writer awaits when the queue is full, so a slow recognizer
@@ -114,13 +118,17 @@ public partial class MainWindow : Window
             lastLatencyUi = now;
             Dispatch(() => frameLatency.Text = $"帧排队 {timing.FrameQueue.TotalMilliseconds:F0} ms · ASR 单帧 {timing.FrameProcessing.TotalMilliseconds:F0} ms");
         }
+        // Runs off the UI thread for every final result, so the journal keeps what the UI drops.
+        void Filter(TranslationResult result) => transcriptJournal.Append(journal, new TranscriptEntry(DateTimeOffset.Now,
+            isListeningLane ? "listen" : "speak", result.Original, result.Translated, result.Source, result.Target, result.SpeakerId));
+        var translations = new TranslationWorker(engine, source, target, log, output, gate, speaker);
         // Subscribed before any worker starts, so timing from the first phrase is not missed.
-        engine.TimingObserved += ObserveTiming;
+        translations.Latency += ObserveTiming;
+        translations.Status += (_, message) => Dispatch(() => status.Text = message);
+        translations.Translated += (_, result) => Filter(result);
         // The result callback runs on the translation worker's thread, so every control update
         // inside it is marshalled through Dispatch.
-        var translations = new TranslationWorker(
-            engine,
-            result => Dispatch(() =>
+        translations.Translated += (_, result) => Dispatch(() =>
             {
                 AddCaption(history, result);
                 UpdateLiveCaption(result, !isListeningLane);
@@ -137,14 +145,14 @@ public partial class MainWindow : Window
                     revealFirstCaption = false;
                     RevealLiveCaptions();
                 }
-            }));
+            });
         // The energy-based VAD is enabled only for the "Local" provider; other providers get
         // false.
-        var recognition = new RecognitionWorker(options, useEnergyVad: options.Provider == "Local");
-        recognition.TimingObserved += ObserveRecognitionTiming;
+        var recognition = new RecognitionWorker(new ConfiguredProviderFactory(options, gate), new EnergyVad(options.Provider == "Local" ? 0.008 : double.PositiveInfinity), log, metrics);
+        recognition.Latency += ObserveRecognitionTiming;
         // The timestamp is taken on the recognition thread so partial_dispatch_to_ui measures the
         // wait in the dispatcher queue.
-        recognition.PartialReceived += (_, text) =>
+        recognition.Partial += (_, text) =>
         {
             (isListeningLane ? listenActivity : speakActivity).MarkText();
             var received = Stopwatch.GetTimestamp();
@@ -160,7 +168,7 @@ public partial class MainWindow : Window
                 subtitleOverlay?.PublishPartial(SpeakerLabels.Prefix(text.SpeakerId) + (string.IsNullOrWhiteSpace(text.Translation) ? text.Text : text.Translation), !isListeningLane);
             });
         };
-        recognition.TranscriptReceived += (_, text) =>
+        recognition.Final += (_, text) =>
         {
             (isListeningLane ? listenActivity : speakActivity).MarkText();
             // The "Mock" provider skips the translation worker entirely. Its placeholder result
@@ -174,7 +182,7 @@ public partial class MainWindow : Window
             }
             else translations.Enqueue(text);
         };
-        recognition.StatusChanged += (_, message) =>
+        recognition.Status += (_, message) =>
         {
             metrics.Count("recognition_status_events", 1);
             Dispatch(() => status.Text = message);
@@ -271,12 +279,14 @@ public partial class MainWindow : Window
         var trayMenu = new System.Windows.Forms.ContextMenuStrip { Renderer = new System.Windows.Forms.ToolStripProfessionalRenderer(new FlatToolStripColorTable()) };
         // Labels are passed through UiLanguage.T, so the items show the current UI language.
         void Add(string label, Action action) => trayMenu.Items.Add(UiLanguage.T(label)).Click += (_, _) => action();
-        trayMenu.Opening += (_, _) =>
+        trayMenu.Opening += (_, opening) =>
         {
+            // A strip that was empty when asked to open arrives cancelled; it is filled here.
+            opening.Cancel = false;
             trayMenu.Items.Clear();
-            Add(listening == null ? "开始听译" : "停止听译", ToggleListening);
-            Add("一键全局听译", StartGlobalListening);
-            Add(speaking == null ? "开始语音翻译" : "停止语音翻译", ToggleSpeaking);
+            Add(listening == null ? "开始听译" : "停止听译", ToggleListenCommand);
+            Add("一键全局听译", GlobalListenCommand);
+            Add(speaking == null ? "开始语音翻译" : "停止语音翻译", ToggleSpeakCommand);
             trayMenu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
             Add("显示 / 隐藏字幕", ToggleOverlay);
             Add("显示主窗口", ShowMainWindow);
@@ -350,6 +360,7 @@ public partial class MainWindow : Window
         }
         from.SelectionChanged += (_, _) => RefreshGlossaries();
         to.SelectionChanged += (_, _) => RefreshGlossaries();
+        GlossariesChanged += RefreshGlossaries;
         box.SelectionChanged += (_, _) =>
         {
             if (updating) return;

@@ -48,7 +48,7 @@ public partial class MainWindow : Window
                 ? "已找到 CABLE Input 和 CABLE Output，无需更改 Windows 默认设备。"
                 : "尚未找到完整的 VB-CABLE 设备。点击安装，按 Windows 提示授权；如需重启，请重启后继续。";
             wizardBody.Children.Add(wizardMessage);
-            wizardInstall = WizardButton("安装 VB-CABLE 语音设备", InstallCableClick);
+            wizardInstall = WizardButton("安装 VB-CABLE 语音设备", InstallVbCable);
             wizardBody.Children.Add(wizardInstall);
             wizardBody.Children.Add(WizardButton("重新检查", (_, _) => TryRefreshDeviceBindings(true)));
             wizardBody.Children.Add(WizardText("VB-CABLE 由 VB-Audio 提供（Donationware）。来源与授权可从主窗口底部查看。听译字幕无需安装此设备，可以选择稍后设置。"));
@@ -216,7 +216,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Creates a modeless statistics window and assigns the table, summary, text, replay and timer
-    /// fields that Refresh works with.
+    /// fields that RefreshDeveloperStatistics works with.
     /// </summary>
     private void DeveloperClick(object sender, RoutedEventArgs e)
     {
@@ -259,7 +259,7 @@ public partial class MainWindow : Window
         var clear = new System.Windows.Controls.Button { Content = "清空统计", Margin = new Thickness(0, 0, 8, 0) };
         // Refreshes right after the reset so the cleared state shows without waiting for the next
         // tick.
-        clear.Click += (_, _) => { collector.Reset(); Refresh(); };
+        clear.Click += (_, _) => { collector.Reset(); RefreshDeveloperStatistics(); };
         buttons.Children.Add(clear);
         var export = new System.Windows.Controls.Button { Content = "导出 JSON" };
         // Writes whatever reportJson holds at click time to a file name stamped with the local
@@ -292,12 +292,12 @@ public partial class MainWindow : Window
         // Runs after all three buttons are added, so the shared button style reaches each of them.
         foreach (var item in buttons.Children.OfType<Button>()) item.Style = (Style)FindResource(typeof(Button));
         timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        timer.Tick += (_, _) => Refresh();
+        timer.Tick += (_, _) => RefreshDeveloperStatistics();
         // Stops the refresh timer when the window closes, then sends the performance report.
         window.Closed += (_, _) => { timer.Stop(); SendPerformanceReportIfAuthenticated(); };
         window.Content = panel;
         // Fills the window once before the first one-second tick.
-        Refresh();
+        RefreshDeveloperStatistics();
         timer.Start();
         window.Show();
     }

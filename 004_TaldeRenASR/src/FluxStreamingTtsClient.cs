@@ -79,7 +79,7 @@ public sealed class FluxStreamingTtsClient : IAsyncDisposable
                 ws.Options.SetRequestHeader("Authorization", "Token " + _options.GetApiKey());
                 ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(20);
                 ws.Options.KeepAliveTimeout = TimeSpan.FromSeconds(10);
-                await ws.ConnectAsync(new Uri("wss://api.deepgram.com/v2/speak?model=" + Uri.EscapeDataString(_options.Voice) + "&encoding=linear16&sample_rate=24000"), timeout.Token);
+                await ws.ConnectAsync(DeepgramOptions.Endpoint(_options.StreamingUrl, "v2/speak?model=" + Uri.EscapeDataString(_options.Voice) + "&encoding=linear16&sample_rate=24000"), timeout.Token);
             }
             _connection = new CancellationTokenSource();
             _connected = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);

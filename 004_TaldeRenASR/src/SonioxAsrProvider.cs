@@ -68,7 +68,7 @@ public sealed class SonioxAsrProvider : IStreamingAsrProvider, IAsyncDisposable
         socket.Options.SetRequestHeader("Authorization", "Bearer " + lease.ApiKey);
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token);
         timeout.CancelAfter(TimeSpan.FromSeconds(15));
-        try { await socket.ConnectAsync(new Uri("wss://stt-rt.soniox.com/transcribe-websocket"), timeout.Token); }
+        try { await socket.ConnectAsync(new Uri(options.RecognitionUrl), timeout.Token); }
         catch (WebSocketException) { throw new IOException("Soniox 连接失败，请检查网络与临时授权服务。"); }
         options.Metrics?.Observe("websocket_connect", Stopwatch.GetElapsedTime(started).TotalMilliseconds);
         // The start request goes out before either loop starts, so no keep-alive can precede it.

@@ -5,6 +5,7 @@
  */
 using System.Net.WebSockets;
 using System.Text.Json;
+using TaldeRen.Core;
 
 namespace TaldeRen.ASR;
 

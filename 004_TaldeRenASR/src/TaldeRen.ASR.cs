@@ -9,6 +9,8 @@ namespace TaldeRen.ASR;
 public sealed record SonioxOptions
 {
     public string BrokerUrl { get; init; } = "http://127.0.0.1:5088";
+    public string RecognitionUrl { get; init; } = "wss://stt-rt.soniox.com/transcribe-websocket";
+    public string TtsUrl { get; init; } = "wss://tts-rt.soniox.com/tts-websocket";
     public string AccessTokenEnvironmentVariable { get; init; } = "TALDEREN_ACCESS_TOKEN";
     public string Model { get; init; } = "stt-rt-v6";
     public string Language { get; init; } = "auto";
