@@ -145,10 +145,7 @@ public sealed class AccountStore
                 return (LeaseResult.Busy, null, busy.Connected ? 5 : Math.Max(1, (int)Math.Ceiling((busy.KeyExpiresAt - now).TotalSeconds)));
             var unused = (MonthlySeconds * 1000L - user.UsedMs.GetValueOrDefault(month)) / 1000;
             if (unused < 1) return (LeaseResult.Spent, null, 0);
-            // Open leases of other kinds hold their time; when they hold all that is left, wait.
-            var left = unused - open.Sum(l => Math.Max(0, l.Seconds - l.ChargedMs / 1000));
-            if (left < 1) return (LeaseResult.Busy, null, 5);
-            var lease = new Lease("lease_" + Random(8), "snx_temp_" + Random(20), user, usageType, month, (int)left, now + KeyLifetime);
+            var lease = new Lease("lease_" + Random(8), "snx_temp_" + Random(20), user, usageType, month, (int)unused, now + KeyLifetime);
             leases[lease.Id] = lease;
             return (LeaseResult.Issued, lease, 0);
         }

@@ -2,7 +2,10 @@ using TaldeRen.App;
 
 namespace TaldeRen.Tests.Devices;
 
-/// <summary>Points the runtime root (TALDEREN_HOME) at a fresh folder for each test.</summary>
+[CollectionDefinition("TALDEREN_HOME", DisableParallelization = true)]
+public sealed class RuntimeRootCollection;
+
+/// <summary>Points the runtime root (TALDEREN_HOME) at a fresh folder for each test, while no other test runs.</summary>
 [Collection("TALDEREN_HOME")]
 public sealed class InteractionPreferencesTests : IDisposable
 {

@@ -43,7 +43,12 @@ public class LaneTests(StandIns standIns)
             {
                 try
                 {
-                    foreach (var frame in StandIns.TwoStretches()) await writer.WriteAsync(frame, linked.Token);
+                    foreach (var frame in StandIns.Frames((0.2, 0), (0.6, 0.3), (1.5, 0))) await writer.WriteAsync(frame, linked.Token);
+                    // The speaker waits until the first translation has been spoken and the gate's tail
+                    // has passed, as the gate would otherwise (rightly) drop the second stretch.
+                    while (output is not null && (output.Clips < 1 || gate!.IsPlaying)) await Task.Delay(20, linked.Token);
+                    if (output is not null) await Task.Delay(400, linked.Token);
+                    foreach (var frame in StandIns.Frames((0.8, 0.05), (1.5, 0))) await writer.WriteAsync(frame, linked.Token);
                     while (true) { await Task.Delay(20, linked.Token); writer.TryWrite(StandIns.Frames((0.02, 0))[0]); }
                 }
                 catch (OperationCanceledException) { }
@@ -86,9 +91,7 @@ public class LaneTests(StandIns standIns)
         var run = await RunLaneAsync(account, "zh", "en", output, r => r.Output.Clips >= 2,
             qwen: tts == "qwen" ? new QwenOptions { PythonPath = StandIns.Python, WorkerScript = StandIns.Local.WorkerScript, ConfigPath = StandIns.Local.ConfigPath } : null,
             deepgram: tts switch { "flux" => standIns.Deepgram(), "online" => standIns.Deepgram(DeepgramVoices.ForLanguage("en", true)[0]), _ => null },
-            // The stand-in reserves a user's whole remaining month for the open recognition lease, so
-            // speech on the same account is refused (402); the speech here signs in on its own.
-            soniox: tts == "soniox" ? await standIns.SignInAsync() : null);
+            soniox: tts == "soniox" ? account : null);
         Assert.Null(run.Failure);
         Assert.Equal(["Utterance 1, 0.6 seconds", "Utterance 2, 0.8 seconds"], run.Captions.Select(c => c.Translated[..24]));
         Assert.Equal(2, output.Clips);
