@@ -17,11 +17,11 @@ using TaldeRen.Core;
 
 namespace TaldeRen.Audio;
 
-public sealed class ProcessLoopbackCapture(int processId, ILog? log = null)
+public sealed class ProcessLoopbackCapture(int processId)
 {
     public static bool IsSupported => OperatingSystem.IsWindowsVersionAtLeast(10, 0, 20348);
 
-    readonly ILog log = log ?? new TraceLog();
+    readonly ILog log = new TraceLog();
 
     public async Task CaptureAsync(ChannelWriter<AudioFrame> output, CancellationToken token)
     {

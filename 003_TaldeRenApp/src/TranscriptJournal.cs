@@ -94,6 +94,8 @@ public sealed partial class TranscriptJournal : IAsyncDisposable
     {
         ValidateId(id);
         var entries = new List<TranscriptEntry>();
+        // A session that never got an entry has no file yet and reads as empty.
+        if (!File.Exists(Path.Combine(directory, id + ".jsonl"))) return entries;
         // The share flags let the writer keep appending to the file, or let it be deleted, while
         // it is being read.
         await using var stream = new FileStream(Path.Combine(directory, id + ".jsonl"),

@@ -168,7 +168,8 @@ public sealed class AccountStore
 
     /// <summary>
     /// Charges a lease's audio so far (counted by the client or by the speech stand-in, whichever
-    /// is more, never past the lease), and closes it when asked. False for an unknown or foreign lease.
+    /// is more, never past the lease nor past what the month has left while other leases run), and
+    /// closes it when asked. False for an unknown or foreign lease.
     /// </summary>
     public bool Charge(User? owner, string leaseId, long audioMs, bool close, bool sessionEnded = false)
     {
@@ -176,8 +177,9 @@ public sealed class AccountStore
         {
             if (!leases.TryGetValue(leaseId, out var lease) || owner is not null && lease.User != owner) return false;
             if (lease.Closed) return true;
-            var charged = Math.Clamp(audioMs, lease.ChargedMs, lease.Seconds * 1000L);
-            lease.User.UsedMs[lease.Month] = lease.User.UsedMs.GetValueOrDefault(lease.Month) + charged - lease.ChargedMs;
+            var used = lease.User.UsedMs.GetValueOrDefault(lease.Month);
+            var charged = Math.Clamp(audioMs, lease.ChargedMs, Math.Max(lease.ChargedMs, Math.Min(lease.Seconds * 1000L, MonthlySeconds * 1000L - used + lease.ChargedMs)));
+            lease.User.UsedMs[lease.Month] = used + charged - lease.ChargedMs;
             lease.ChargedMs = charged;
             lease.Closed |= close;
             lease.SessionEnded |= sessionEnded;

@@ -61,7 +61,8 @@ public static class SonioxRealtime
                 {
                     foreach (var utterance in stretches.Push(message.Data)) Add(tokens, utterance);
                     store.Charge(null, lease.Id, stretches.AudioMs, false);
-                    if (stretches.AudioMs > lease.Seconds * 1000L)
+                    // Audio past what could be charged (the lease or the month is spent) ends the session.
+                    if (stretches.AudioMs > Interlocked.Read(ref lease.ChargedMs))
                     {
                         await Error(socket, 408, "temp_api_key_session_expired", "the lease's session time is spent", token);
                         return;

@@ -136,7 +136,8 @@ public static class SpeechSynthesis
                 if (!root.TryGetProperty("text_end", out var end) || end.ValueKind != JsonValueKind.True) continue;
                 var pcm = ToneSynthesizer.Synthesize(text.ToString(), Field(config, "voice"));
                 audioMs = pcm.Length / 48;
-                if (audioMs > lease.Seconds * 1000L)
+                store.Charge(null, lease.Id, audioMs, false);
+                if (audioMs > Interlocked.Read(ref lease.ChargedMs))
                 {
                     await Error(socket, 408, "temp_api_key_session_expired", "the lease's session time is spent", token);
                     return;

@@ -242,7 +242,7 @@ def main():
             if not isinstance(request, dict):
                 raise ValueError("request must be a JSON object")
             reply = engine.handle(request)
-        except (ValueError, KeyError, TypeError, OSError, EOFError, wave.Error) as error:
+        except Exception as error:
             reply = {"error": "%s: %s" % (type(error).__name__, error)}
         sys.stdout.write(json.dumps(reply, ensure_ascii=False) + "\n")
         sys.stdout.flush()

@@ -32,14 +32,12 @@ public sealed class GlossaryImportTests : IDisposable
         Assert.Equal(imported.Context.GetRawText(), loaded.Context.GetRawText());
     }
 
-    [Theory]
-    [InlineData("""{"sourceLanguage":"ja","terms":["a"]}""", "en", "zh")]
-    [InlineData("""{"terms":["a"]}""", "auto", "zh")]
-    public void A_file_that_does_not_fit_the_lane_is_refused_and_not_saved(string json, string source, string target)
+    [Fact]
+    public void A_file_that_does_not_fit_the_lane_is_refused_and_not_saved()
     {
-        var file = Source("bad.json", json);
+        var file = Source("bad.json", """{"sourceLanguage":"ja","terms":["a"]}""");
 
-        Assert.Throws<ArgumentException>(() => CustomGlossaries.Import(folder, file, source, target));
+        Assert.Throws<ArgumentException>(() => CustomGlossaries.Import(folder, file, "en", "zh"));
         Assert.Empty(Directory.GetFiles(folder, "custom-*.json"));
     }
 

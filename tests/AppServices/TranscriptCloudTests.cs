@@ -83,6 +83,28 @@ public sealed class TranscriptCloudTests(StandIns standIns) : IDisposable
     }
 
     [Fact]
+    public async Task A_tracked_session_that_got_no_caption_sends_nothing_and_reports_no_failure()
+    {
+        var (options, token, userId) = await SignInAsync();
+        using var cloud = new TranscriptCloud(folder);
+        var statuses = new List<string>();
+        cloud.Status += statuses.Add;
+        cloud.SetAccount(options, token, userId);
+        cloud.SetEnabled(true);
+        await using var journal = new TranscriptJournal(Path.Combine(folder, "journal"));
+        var ended = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        journal.SessionEnded += id => ended.TrySetResult(id);
+        var session = journal.Begin();
+        cloud.Track(session);
+        await journal.EndAsync(session);
+
+        await cloud.CompleteAsync(journal, await ended.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+
+        Assert.DoesNotContain("云同步失败，本机日志已保留；请手动重试。", statuses);
+        Assert.Empty(await cloud.ListAsync());
+    }
+
+    [Fact]
     public async Task Turning_backup_off_drops_pending_uploads_and_a_copy_over_2_MB_is_refused()
     {
         var (options, token, userId) = await SignInAsync();

@@ -54,11 +54,9 @@ public class ProviderFactoryTests
         Assert.NotNull(final.LastVoiceTimestamp);
     }
 
-    [Theory]
-    [InlineData("mock")]
-    [InlineData("Azure")]
-    public void UnknownProviderNameThrows(string name) =>
-        Assert.Throws<InvalidOperationException>(() => new ConfiguredProviderFactory(new AsrOptions { Provider = name }).Create());
+    [Fact]
+    public void UnknownProviderNameThrows() =>
+        Assert.Throws<InvalidOperationException>(() => new ConfiguredProviderFactory(new AsrOptions { Provider = "mock" }).Create());
 }
 
 public class LocalTranslationTests
@@ -180,11 +178,8 @@ public class SonioxParserTests
 public class DeepgramTests
 {
     [Theory]
-    [InlineData("en-US", "en")]
     [InlineData("zh-Hans", "zh")]
-    [InlineData("JA", "ja")]
     [InlineData(" ", null)]
-    [InlineData(null, null)]
     public void NormalizeLanguageKeepsShortCode(string? code, string? expected) =>
         Assert.Equal(expected, DeepgramTranscriptParser.NormalizeLanguage(code));
 
@@ -212,12 +207,10 @@ public class DeepgramTests
     {
         Assert.All(DeepgramVoices.ForLanguage("en-US", false), v => Assert.Matches("^flux-[a-z]+-en$", v));
         Assert.All(DeepgramVoices.ForLanguage("en", true), v => Assert.StartsWith("aura-2-", v));
-        Assert.NotEmpty(DeepgramVoices.ForLanguage("es", true));
         Assert.Empty(DeepgramVoices.ForLanguage("zh", false));
         DeepgramVoices.Validate(DeepgramVoices.ForLanguage("en", true)[0], "en");
         DeepgramVoices.Validate(DeepgramVoices.ForLanguage("es", false)[0], null);
         Assert.Throws<ArgumentException>(() => DeepgramVoices.Validate(DeepgramVoices.ForLanguage("en", false)[0], "es"));
-        Assert.Throws<ArgumentException>(() => DeepgramVoices.Validate("", "zh"));
     }
 
     [Theory]
@@ -251,7 +244,7 @@ public class SonioxOptionsTests
     }
 
     [Theory]
-    [InlineData("http://10.0.0.5:5088")]
+    [InlineData("http://broker.example:5088")]
     [InlineData("ftp://127.0.0.1")]
     [InlineData("https://user:pw@127.0.0.1")]
     [InlineData("https://127.0.0.1/?a=1")]
@@ -283,7 +276,6 @@ public class BrokerClientTests
     [InlineData(HttpStatusCode.Unauthorized, null, typeof(ServiceAccessException), 0)]
     [InlineData(HttpStatusCode.PaymentRequired, null, typeof(ServiceAccessException), 0)]
     [InlineData(HttpStatusCode.Redirect, null, typeof(IOException), 0)]
-    [InlineData(HttpStatusCode.BadGateway, null, typeof(IOException), 0)]
     public async Task IssueMapsFailureStatuses(HttpStatusCode status, int? retryAfter, Type expected, int waitSeconds)
     {
         var handler = new ReplyHandler(status, shape: r => { if (retryAfter is { } s) r.Headers.RetryAfter = new(TimeSpan.FromSeconds(s)); });

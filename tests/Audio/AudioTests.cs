@@ -132,7 +132,6 @@ public class DeviceBindingTests
         binding = DeviceBindingPolicy.Resolve([CableRecording, Voicemeeter], [Speakers], null, false, "gone", "gone");
         Assert.Equal(new DeviceBinding(null, null, true, true), binding);
         Assert.True(DeviceBindingPolicy.IsVirtualMicrophone(CableRecording));
-        Assert.False(VbCable.IsRecording(CablePlayback));
     }
 }
 

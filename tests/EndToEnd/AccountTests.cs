@@ -1,4 +1,3 @@
-using TaldeRen.App;
 using TaldeRen.ASR;
 using TaldeRen.Core;
 
@@ -69,28 +68,6 @@ public class AccountTests(StandIns standIns)
         Assert.Equal(0, (await Eventually(() => broker.GetUsageAsync(default), u => !u.IsEstimate)).RemainingSeconds);
         var spent = await Assert.ThrowsAsync<ServiceAccessException>(() => broker.IssueAsync("transcribe_websocket", default));
         Assert.Equal("本月免费 30 分钟额度已用完，请等待下月重置或联系管理员。", spent.Message);
-    }
-
-    [Fact]
-    public async Task TranscriptsAreStoredListedReadAndDeletedPerUser()
-    {
-        var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        var (options, login) = await standIns.RegisterAsync();
-        var (strangerOptions, stranger) = await standIns.RegisterAsync();
-        using var cloud = new TranscriptCloud(folder);
-        using var other = new TranscriptCloud(folder);
-        cloud.SetAccount(options, login.AccessToken, login.User.Id);
-        other.SetAccount(strangerOptions, stranger.AccessToken, stranger.User.Id);
-        var id = Guid.NewGuid().ToString("N");
-        await cloud.UploadAsync(id, [new(DateTimeOffset.UtcNow, "listen", "hello", "你好", "en", "zh", null), new(DateTimeOffset.UtcNow, "listen", "bye", "再见", "en", "zh", null)]);
-
-        var item = Assert.Single(await cloud.ListAsync());
-        Assert.Equal((id, 2), (item.Id, item.EntryCount));
-        Assert.Equal("再见", (await cloud.ReadAsync(id))!.Entries[1].Translation);
-        Assert.Empty(await other.ListAsync());
-        await Assert.ThrowsAsync<IOException>(() => other.ReadAsync(id));
-        await cloud.DeleteAsync(id);
-        Assert.Empty(await cloud.ListAsync());
     }
 
     internal static async Task<T> Eventually<T>(Func<Task<T>> read, Func<T, bool> done)

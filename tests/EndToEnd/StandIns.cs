@@ -47,9 +47,7 @@ public sealed class StandIns : IAsyncLifetime
     };
 
     /// <summary>Registers a new user with the code the stand-in mailed, and keeps its token in its variable.</summary>
-    public async Task<SonioxOptions> SignInAsync() => (await RegisterAsync()).Options;
-
-    public async Task<(SonioxOptions Options, UserAccountLogin Login)> RegisterAsync()
+    public async Task<SonioxOptions> SignInAsync()
     {
         var user = "u" + Guid.NewGuid().ToString("N")[..12];
         var options = Soniox(user);
@@ -57,7 +55,7 @@ public sealed class StandIns : IAsyncLifetime
         await accounts.SendEmailCodeAsync(user + "@mail.test", default);
         var login = await accounts.LoginAsync(user, "secret-pass", true, default, user + "@mail.test", Store.LastCode(user + "@mail.test"));
         Environment.SetEnvironmentVariable(options.AccessTokenEnvironmentVariable, login.AccessToken);
-        return (options, login);
+        return options;
     }
 
     public DeepgramOptions Deepgram(string voice = "flux-thalia-en") =>

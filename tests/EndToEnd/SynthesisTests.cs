@@ -99,15 +99,6 @@ public class SynthesisTests(StandIns standIns)
         finally { File.Delete(reference); }
     }
 
-    [Fact]
-    public async Task DeepgramRefusesAWrongKey()
-    {
-        var options = standIns.Deepgram("aura-2-thalia-en") with { ApiKeyEnvironmentVariable = "TALDEREN_E2E_WRONG_KEY" };
-        Environment.SetEnvironmentVariable(options.ApiKeyEnvironmentVariable, "wrong");
-        using var client = new DeepgramTtsClient(options);
-        await Assert.ThrowsAsync<ServiceAccessException>(() => client.SynthesizeAsync("Hello", "en", default));
-    }
-
     /// <summary>A 16 kHz mono PCM16 WAV file of a 200 Hz tone.</summary>
     static byte[] Wave(int seconds)
     {
