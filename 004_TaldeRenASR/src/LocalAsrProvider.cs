@@ -94,13 +94,19 @@ public sealed class LocalTranslationEngine : ITranslationEngine, IAsyncDisposabl
     public async Task<SynthesizedAudio> SynthesizeAsync(string text, string language, int speaker, CancellationToken token)
     {
         var result = await worker.RequestAsync(new { op = "tts", text, language, speaker }, token);
+        return ReadAudio(result, "TTS 音频格式或长度无效");
+    }
+
+    /// <summary>Decodes a worker's speech reply; the offline Qwen client reads its replies here too.</summary>
+    internal static SynthesizedAudio ReadAudio(JsonElement result, string invalid)
+    {
         var sampleRate = result.GetProperty("sampleRate").GetInt32();
         var pcm = Convert.FromBase64String(result.GetProperty("pcm").GetString() ?? "");
         // Accepts 8000–96000 Hz, an even byte count for 16-bit samples, and at most sampleRate × 2
         // × 60 bytes. For example, the cap at 24000 Hz is 2,880,000 bytes.
         if (sampleRate is < 8000 or > 96000 || pcm.Length % 2 != 0 || pcm.Length > sampleRate * 2 * 60)
         {
-            throw new IOException("TTS 音频格式或长度无效");
+            throw new IOException(invalid);
         }
 
         return new SynthesizedAudio(pcm, sampleRate);

@@ -50,12 +50,7 @@ public sealed class QwenTtsClient : IAsyncDisposable
             referenceAudio = options.ReferenceAudio, referenceText = options.ReferenceText
         }, token);
         Device = result.TryGetProperty("device", out var device) ? device.GetString() : null;
-        var sampleRate = result.GetProperty("sampleRate").GetInt32();
-        var pcm = Convert.FromBase64String(result.GetProperty("pcm").GetString() ?? "");
-        // The same bounds as the local engine: 8000–96000 Hz, whole samples, at most 60 seconds.
-        if (sampleRate is < 8000 or > 96000 || pcm.Length % 2 != 0 || pcm.Length > sampleRate * 2 * 60)
-            throw new IOException("Qwen TTS 音频格式或长度无效");
-        return new TaldeRen.Core.SynthesizedAudio(pcm, sampleRate);
+        return LocalTranslationEngine.ReadAudio(result, "Qwen TTS 音频格式或长度无效");
     }
 
     public ValueTask DisposeAsync() => worker.DisposeAsync();
