@@ -133,7 +133,7 @@ public partial class MainWindow : Window
                 AddCaption(history, result);
                 UpdateLiveCaption(result, !isListeningLane);
                 PublishOverlay(result, !isListeningLane);
-                // The final caption replaces the in-progress text, so the shared partial box is
+                // The final caption replaces the in-progress text, so this lane's partial box is
                 // cleared.
                 partial.Text = "";
                 status.Text = output == null ? "正在翻译字幕" : "译音已生成 · 正在输出至所选设备";

@@ -89,13 +89,13 @@ public partial class MainWindow
     void ExitApplication()
     {
         exitRequested = true;
-        RestoreMicrophoneOnExit();
         Close();
     }
 
     /// <summary>
     /// Hotkeys need the window handle, so they are registered once it exists; everything is
-    /// unregistered and the tray icon removed when the window closes.
+    /// unregistered, the tray icon removed and the system microphone restored when the window
+    /// really closes, whichever way the program is left.
     /// </summary>
     void SetupDesktopInteraction()
     {
@@ -111,6 +111,7 @@ public partial class MainWindow
             UnregisterHotkeys();
             tray?.Dispose();
             tray = null;
+            RestoreMicrophoneOnExit();
         };
     }
 

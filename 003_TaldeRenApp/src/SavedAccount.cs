@@ -49,5 +49,5 @@ public sealed class SavedAccountStore
         }
         finally { CryptographicOperations.ZeroMemory(serialized); }
     }
-    public void Clear() { File.Delete(file); File.Delete(file + ".tmp"); }
+    public void Clear() { if (!Directory.Exists(Path.GetDirectoryName(file))) return; File.Delete(file); File.Delete(file + ".tmp"); }
 }

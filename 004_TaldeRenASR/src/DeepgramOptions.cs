@@ -2,8 +2,9 @@
  * Holds the settings of the Deepgram clients and the voices they offer. The key is read from the
  * environment variable the options name, on every call, the way SonioxOptions reads its access
  * token. BaseUrl serves the REST speak call and StreamingUrl the live listen and Flux WebSockets;
- * runs point both at this machine. Voices come in two forms built from one name table: streaming
- * Flux voices `flux-<name>-<language>` and online REST voices `aura-2-<name>-<language>`.
+ * the App's settings point both at this machine. Voices come in two forms built from one name
+ * table: streaming Flux voices `flux-<name>-<language>` and online REST voices
+ * `aura-2-<name>-<language>`.
  */
 using TaldeRen.Core;
 

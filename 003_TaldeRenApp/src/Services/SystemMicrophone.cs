@@ -5,8 +5,6 @@
  * touches only roles that still point at the cable: a role the user changed by hand afterwards is
  * kept. Roles that fail to restore stay in the returned record for a later retry.
  */
-global using TaldeRen.App.Services;
-
 namespace TaldeRen.App.Services;
 
 /// <summary>
