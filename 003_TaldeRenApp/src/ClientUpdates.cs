@@ -1,38 +1,39 @@
 /*
  * Fetches a release manifest, validates it, and downloads the described package, checking its
  * size, SHA-256 hash and zip contents before it is renamed to package.zip. Both CheckAsync and
- * DownloadAsync run Validate, so every download targets a pinned URL with a bounded size. Any
- * download failure deletes package.part and rethrows. All calls share one HttpClient, which
- * Dispose releases.
+ * DownloadAsync run Validate, so every download targets the manifest's own server with a bounded
+ * size. Any download failure deletes package.part and rethrows. All calls share one HttpClient,
+ * which Dispose releases.
  */
 using System.IO.Compression;
 using System.Net.Http.Headers; using System.Net.Http.Json; using System.Security.Cryptography;
 namespace TaldeRen.App;
 public sealed record ClientRelease(string Version,string Url,string Sha256,long Bytes,string[] Notes,Dictionary<string,string[]>? Translations=null);
 public sealed class ClientUpdates : IDisposable {
-    public const long MaximumBytes=32L * 1024 * 1024; readonly HttpClient http;
+    public const long MaximumBytes=32L * 1024 * 1024; public const string DefaultManifest="https://updates.example/downloads/windows-latest.json"; readonly HttpClient http; readonly string manifest;
     /// <summary>
     /// Redirects are refused unless a handler is injected, which keeps requests at the validated
     /// URL. The 32 KB buffer cap bounds the buffered manifest, while the download streams
-    /// unbuffered.
+    /// unbuffered. The manifest address comes from the App's settings, else DefaultManifest.
     /// </summary>
-    public ClientUpdates(HttpMessageHandler? handler=null) => http=new(handler ?? new HttpClientHandler{AllowAutoRedirect=false}){Timeout=TimeSpan.FromMinutes(5),MaxResponseContentBufferSize=32*1024};
-    public static void Validate(ClientRelease release){
+    public ClientUpdates(HttpMessageHandler? handler=null,string? manifest=null){this.manifest=manifest??DefaultManifest;http=new(handler ?? new HttpClientHandler{AllowAutoRedirect=false}){Timeout=TimeSpan.FromMinutes(5),MaxResponseContentBufferSize=32*1024};}
+    public static void Validate(ClientRelease release,string manifest=DefaultManifest){
         // Version needs major, minor and build parts, with major at least 1: "1.2" fails and
         // "1.2.3" passes. The hash must be exactly 64 hex digits.
         if(!Version.TryParse(release.Version,out var version)||version.Major<1||version.Build<0||release.Bytes<1||release.Bytes>MaximumBytes||release.Sha256?.Length!=64||!release.Sha256.All(Uri.IsHexDigit)||release.Notes is null||release.Notes.Length>20||release.Notes.Any(n=>n is null||n.Length>500))throw new InvalidDataException("更新信息无效。");
-        // The URL must be plain https on the default port, without credentials, query or fragment,
-        // and its path must embed the exact Version string.
-        if(!Uri.TryCreate(release.Url,UriKind.Absolute,out var url)||url.Scheme!="https"||url.Host!="updates.example"||!url.IsDefaultPort||url.UserInfo!=""||url.Query!=""||url.Fragment!=""||url.AbsolutePath!=$"/downloads/Translavo-Windows-{release.Version}.zip")throw new InvalidDataException("更新下载地址无效。");
+        // The URL must have the manifest's scheme, host and port, be https or plain http on a
+        // loopback host, carry no credentials, query or fragment, and its path must embed the
+        // exact Version string.
+        if(!Uri.TryCreate(manifest,UriKind.Absolute,out var source)||!Uri.TryCreate(release.Url,UriKind.Absolute,out var url)||url.Scheme!=source.Scheme||url.Host!=source.Host||url.Port!=source.Port||url.Scheme!="https"&&(url.Scheme!="http"||!url.IsLoopback)||url.UserInfo!=""||url.Query!=""||url.Fragment!=""||url.AbsolutePath!=$"/downloads/Translavo-Windows-{release.Version}.zip")throw new InvalidDataException("更新下载地址无效。");
         if(release.Translations is not null&&(release.Translations.Count>16||release.Translations.Values.Any(items=>items is null||items.Length>20||items.Any(item=>item is null||item.Length>500))))throw new InvalidDataException("更新说明格式无效。");
     }
     public async Task<ClientRelease> CheckAsync(CancellationToken token){
-        using HttpRequestMessage request=new(HttpMethod.Get,"https://updates.example/downloads/windows-latest.json");request.Headers.CacheControl=new CacheControlHeaderValue{NoCache=true};
+        using HttpRequestMessage request=new(HttpMethod.Get,manifest);request.Headers.CacheControl=new CacheControlHeaderValue{NoCache=true};
         using var linked=CancellationTokenSource.CreateLinkedTokenSource(token);linked.CancelAfter(TimeSpan.FromSeconds(15));using var response=await http.SendAsync(request,linked.Token);response.EnsureSuccessStatusCode();
-        var release=await response.Content.ReadFromJsonAsync<ClientRelease>(linked.Token)??throw new InvalidDataException("更新信息为空。");Validate(release);return release;
+        var release=await response.Content.ReadFromJsonAsync<ClientRelease>(linked.Token)??throw new InvalidDataException("更新信息为空。");Validate(release,manifest);return release;
     }
     public async Task<string> DownloadAsync(ClientRelease release,string directory,IProgress<int>? progress,CancellationToken token){
-        Validate(release);Directory.CreateDirectory(directory);var partial=Path.Combine(directory,"package.part");var path=Path.Combine(directory,"package.zip");
+        Validate(release,manifest);Directory.CreateDirectory(directory);var partial=Path.Combine(directory,"package.part");var path=Path.Combine(directory,"package.zip");
         try{
             using var response=await http.GetAsync(release.Url,HttpCompletionOption.ResponseHeadersRead,token);response.EnsureSuccessStatusCode();
             // Fails early on a mismatching Content-Length, and the loop still counts bytes because

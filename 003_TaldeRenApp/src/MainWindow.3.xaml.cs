@@ -344,7 +344,7 @@ public partial class MainWindow : Window
         if (!silent) ClientUpdateStatus.Text = UiLanguage.T("UI_031");
         try
         {
-            using var updates = new ClientUpdates();
+            using var updates = new ClientUpdates(manifest: UpdateManifest());
             var found = await updates.CheckAsync(updateLifetime.Token);
             var current = typeof(MainWindow).Assembly.GetName().Version ?? new Version(0, 0, 0, 0);
             if (Version.Parse(found.Version) > current)
@@ -405,7 +405,7 @@ public partial class MainWindow : Window
             var folder = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "Translavo", "Updates", Guid.NewGuid().ToString("N"));
-            using var updates = new ClientUpdates();
+            using var updates = new ClientUpdates(manifest: UpdateManifest());
             var package = await updates.DownloadAsync(
                 release, folder,
                 new Progress<int>(value => ClientUpdateStatus.Text = $"{UiLanguage.T("UI_092")} {value}%"),

@@ -222,6 +222,15 @@ public partial class MainWindow : Window
         return (root.RootElement.GetProperty("Asr").Deserialize<AsrOptions>() ?? new AsrOptions()) with
         { Provider = "Soniox" };
     }
+    /// <summary>
+    /// The manifest address of the "Updates" section; null without it, so ClientUpdates keeps its
+    /// own address.
+    /// </summary>
+    string? UpdateManifest()
+    {
+        using var root = JsonDocument.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json")));
+        return root.RootElement.TryGetProperty("Updates", out var updates) && updates.TryGetProperty("ManifestUrl", out var url) ? url.GetString() : null;
+    }
     async void ListenStartClick(object sender, RoutedEventArgs e)
     {
         // This prevents a second listen lane and blocks starting during a client update.

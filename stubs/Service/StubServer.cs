@@ -1,6 +1,7 @@
 /*
- * Stand-in host: builds the one local service that replaces the account/key service and the speech
- * services. Every part keeps its state in memory; nothing is written to disk. Keys for the
+ * Stand-in host: builds the one local service that replaces the account/key service, the speech
+ * services and the client update server. Every part keeps its state in memory; nothing is written
+ * to disk, and update packages are only read from the folder Updates:Folder names. Keys for the
  * Deepgram and WebSocket-recognizer stand-ins come from the settings Deepgram:ApiKey and
  * Recognizer:ApiKey (command line --Deepgram:ApiKey=… or environment Deepgram__ApiKey=…); with no
  * key set, those services refuse every caller.
@@ -34,6 +35,7 @@ public static class StubServer
         SonioxRealtime.Map(app);
         SpeechSynthesis.Map(app);
         Listeners.Map(app);
+        ClientDownloads.Map(app);
         return app;
     }
 

@@ -34,27 +34,49 @@ public sealed class ClientUpdatesTests : IDisposable
         new(version, $"https://updates.example/downloads/Translavo-Windows-{version}.zip",
             Convert.ToHexString(SHA256.HashData(package)), package.Length, ["Fixes"]);
 
-    [Fact]
-    public async Task A_checked_package_is_downloaded_with_progress_to_package_zip()
-    {
-        var package = Package(ClientFiles);
-        var release = Release(package);
-        using var updates = new ClientUpdates(new Answers(new()
-        {
-            ["/downloads/windows-latest.json"] = JsonContent.Create(release),
-            ["/downloads/Translavo-Windows-1.2.3.zip"] = new ByteArrayContent(package)
-        }));
-        var found = await updates.CheckAsync(CancellationToken.None);
-        var reports = new List<int>();
-        var path = await updates.DownloadAsync(found, folder, new SyncProgress(reports.Add), CancellationToken.None);
+    sealed class SyncProgress(Action<int> report) : IProgress<int> { public void Report(int value) => report(value); }
 
-        Assert.Equal(Path.Combine(folder, "package.zip"), path);
-        Assert.Equal(package, File.ReadAllBytes(path));
-        Assert.Equal(100, reports[^1]);
-        Assert.False(File.Exists(Path.Combine(folder, "package.part")));
+    [Fact]
+    public void A_package_on_another_host_or_port_than_the_configured_manifest_is_refused()
+    {
+        var release = Release(Package(ClientFiles));
+        foreach (var url in (string[])["http://127.0.0.1:5089/downloads/Translavo-Windows-1.2.3.zip", "http://localhost:5088/downloads/Translavo-Windows-1.2.3.zip"])
+            Assert.Throws<InvalidDataException>(() => ClientUpdates.Validate(release with { Url = url }, "http://127.0.0.1:5088/downloads/windows-latest.json"));
     }
 
-    sealed class SyncProgress(Action<int> report) : IProgress<int> { public void Report(int value) => report(value); }
+    /// <summary>
+    /// The App's check and download against the update server stand-in, configured as the App's
+    /// settings configure them: the newest package in its folder is found, fetched with progress
+    /// and verified into package.zip.
+    /// </summary>
+    [Collection("stand-ins")]
+    public sealed class FromTheStandIn(EndToEnd.StandIns standIns) : IDisposable
+    {
+        readonly string folder = Path.Combine(Path.GetTempPath(), "update-" + Guid.NewGuid().ToString("N"));
+
+        [Fact]
+        public async Task The_newest_package_is_found_downloaded_and_verified()
+        {
+            var package = Package(ClientFiles);
+            File.WriteAllBytes(Path.Combine(standIns.UpdatesFolder, "Translavo-Windows-1.2.3.zip"), Package("old.txt"));
+            File.WriteAllBytes(Path.Combine(standIns.UpdatesFolder, "Translavo-Windows-1.10.0.zip"), package);
+            using var updates = new ClientUpdates(manifest: standIns.Http + "downloads/windows-latest.json");
+
+            var found = await updates.CheckAsync(CancellationToken.None);
+            var reports = new List<int>();
+            var path = await updates.DownloadAsync(found, folder, new SyncProgress(reports.Add), CancellationToken.None);
+
+            Assert.Equal("1.10.0", found.Version);
+            Assert.Equal(package, File.ReadAllBytes(path));
+            Assert.Equal(Path.Combine(folder, "package.zip"), path);
+            Assert.Equal(100, reports[^1]);
+        }
+
+        public void Dispose()
+        {
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+        }
+    }
 
     [Theory]
     [InlineData("Version", "1.2")]

@@ -18,6 +18,8 @@ public sealed class StandIns : IAsyncLifetime
     public string Http { get; private set; } = "";
     public string Ws => "ws" + Http[4..];
     public AccountStore Store => (AccountStore)app.Services.GetService(typeof(AccountStore))!;
+    /// <summary>The folder the update server stand-in serves packages from.</summary>
+    public readonly string UpdatesFolder = Directory.CreateTempSubdirectory("updates-").FullName;
     public static readonly string Root = FindRoot();
 
     public async Task InitializeAsync()
@@ -25,12 +27,16 @@ public sealed class StandIns : IAsyncLifetime
         string deepgram = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)), recognizer = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
         Environment.SetEnvironmentVariable(DeepgramVariable, deepgram);
         Environment.SetEnvironmentVariable(RecognizerVariable, recognizer);
-        app = StubServer.Build(["--urls", "http://127.0.0.1:0", "--Deepgram:ApiKey=" + deepgram, "--Recognizer:ApiKey=" + recognizer]);
+        app = StubServer.Build(["--urls", "http://127.0.0.1:0", "--Deepgram:ApiKey=" + deepgram, "--Recognizer:ApiKey=" + recognizer, "--Updates:Folder=" + UpdatesFolder]);
         await app.StartAsync();
         Http = StubServer.Address(app).ToString();
     }
 
-    public async Task DisposeAsync() => await app.DisposeAsync();
+    public async Task DisposeAsync()
+    {
+        await app.DisposeAsync();
+        Directory.Delete(UpdatesFolder, true);
+    }
 
     static string FindRoot()
     {
