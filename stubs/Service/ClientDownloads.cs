@@ -18,14 +18,14 @@ public static class ClientDownloads
 
         app.MapGet("/downloads/windows-latest.json", async (HttpContext context) =>
         {
-            var newest = Packages(folder).MaxBy(package => package.Version);
+            var newest = Packages(folder).MaxBy(package => Version.Parse(package.Version));
             if (newest.File is null) return Results.NotFound();
             await using var stream = File.OpenRead(newest.File.FullName);
             var hash = Convert.ToHexString(await SHA256.HashDataAsync(stream, context.RequestAborted));
             var request = context.Request;
             return Results.Json(new
             {
-                version = newest.File.Name["Translavo-Windows-".Length..^".zip".Length],
+                version = newest.Version,
                 url = $"{request.Scheme}://{request.Host}/downloads/{newest.File.Name}",
                 sha256 = hash,
                 bytes = newest.File.Length,
@@ -40,11 +40,11 @@ public static class ClientDownloads
     }
 
     /// <summary>The package files of the folder whose names follow the client's path rule.</summary>
-    static IEnumerable<(FileInfo File, Version Version)> Packages(string? folder)
+    static IEnumerable<(FileInfo File, string Version)> Packages(string? folder)
     {
         if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder)) yield break;
         foreach (var file in new DirectoryInfo(folder).EnumerateFiles("Translavo-Windows-*.zip"))
             if (Regex.Match(file.Name, @"^Translavo-Windows-(\d+\.\d+\.\d+(?:\.\d+)?)\.zip$") is { Success: true } match)
-                yield return (file, Version.Parse(match.Groups[1].Value));
+                yield return (file, match.Groups[1].Value);
     }
 }

@@ -6,7 +6,8 @@ using TaldeRen.App;
 
 namespace TaldeRen.Tests.AppServices;
 
-public sealed class ClientUpdatesTests : IDisposable
+[Collection("stand-ins")]
+public sealed class ClientUpdatesTests(EndToEnd.StandIns standIns) : IDisposable
 {
     readonly string folder = Path.Combine(Path.GetTempPath(), "update-" + Guid.NewGuid().ToString("N"));
 
@@ -49,33 +50,22 @@ public sealed class ClientUpdatesTests : IDisposable
     /// settings configure them: the newest package in its folder is found, fetched with progress
     /// and verified into package.zip.
     /// </summary>
-    [Collection("stand-ins")]
-    public sealed class FromTheStandIn(EndToEnd.StandIns standIns) : IDisposable
+    [Fact]
+    public async Task The_newest_package_of_the_stand_in_is_found_downloaded_and_verified()
     {
-        readonly string folder = Path.Combine(Path.GetTempPath(), "update-" + Guid.NewGuid().ToString("N"));
+        var package = Package(ClientFiles);
+        File.WriteAllBytes(Path.Combine(standIns.UpdatesFolder, "Translavo-Windows-1.2.3.zip"), Package("old.txt"));
+        File.WriteAllBytes(Path.Combine(standIns.UpdatesFolder, "Translavo-Windows-1.10.0.zip"), package);
+        using var updates = new ClientUpdates(manifest: standIns.Http + "downloads/windows-latest.json");
 
-        [Fact]
-        public async Task The_newest_package_is_found_downloaded_and_verified()
-        {
-            var package = Package(ClientFiles);
-            File.WriteAllBytes(Path.Combine(standIns.UpdatesFolder, "Translavo-Windows-1.2.3.zip"), Package("old.txt"));
-            File.WriteAllBytes(Path.Combine(standIns.UpdatesFolder, "Translavo-Windows-1.10.0.zip"), package);
-            using var updates = new ClientUpdates(manifest: standIns.Http + "downloads/windows-latest.json");
+        var found = await updates.CheckAsync(CancellationToken.None);
+        var reports = new List<int>();
+        var path = await updates.DownloadAsync(found, folder, new SyncProgress(reports.Add), CancellationToken.None);
 
-            var found = await updates.CheckAsync(CancellationToken.None);
-            var reports = new List<int>();
-            var path = await updates.DownloadAsync(found, folder, new SyncProgress(reports.Add), CancellationToken.None);
-
-            Assert.Equal("1.10.0", found.Version);
-            Assert.Equal(package, File.ReadAllBytes(path));
-            Assert.Equal(Path.Combine(folder, "package.zip"), path);
-            Assert.Equal(100, reports[^1]);
-        }
-
-        public void Dispose()
-        {
-            if (Directory.Exists(folder)) Directory.Delete(folder, true);
-        }
+        Assert.Equal("1.10.0", found.Version);
+        Assert.Equal(package, File.ReadAllBytes(path));
+        Assert.Equal(Path.Combine(folder, "package.zip"), path);
+        Assert.Equal(100, reports[^1]);
     }
 
     [Theory]

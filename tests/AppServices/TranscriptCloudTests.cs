@@ -20,6 +20,17 @@ public sealed class TranscriptCloudTests(StandIns standIns) : IDisposable
         return (options, login.AccessToken, login.User.Id);
     }
 
+    /// <summary>A cloud of a newly signed-in user with backup on; its status messages go into statuses.</summary>
+    async Task<TranscriptCloud> EnabledCloudAsync(List<string> statuses)
+    {
+        var (options, token, userId) = await SignInAsync();
+        var cloud = new TranscriptCloud(folder);
+        cloud.Status += statuses.Add;
+        cloud.SetAccount(options, token, userId);
+        cloud.SetEnabled(true);
+        return cloud;
+    }
+
     /// <summary>Runs one session through the journal; its end hands it to CompleteAsync, whose task is returned.</summary>
     async Task<string> SessionAsync(TranscriptJournal journal, TranscriptCloud cloud, Action<string>? beforeEnd = null)
     {
@@ -58,12 +69,8 @@ public sealed class TranscriptCloudTests(StandIns standIns) : IDisposable
     [Fact]
     public async Task A_tracked_session_is_uploaded_once_then_listed_read_and_deleted()
     {
-        var (options, token, userId) = await SignInAsync();
-        using var cloud = new TranscriptCloud(folder);
         var statuses = new List<string>();
-        cloud.Status += statuses.Add;
-        cloud.SetAccount(options, token, userId);
-        cloud.SetEnabled(true);
+        using var cloud = await EnabledCloudAsync(statuses);
         await using var journal = new TranscriptJournal(Path.Combine(folder, "journal"));
 
         var session = await SessionAsync(journal, cloud);
@@ -85,12 +92,8 @@ public sealed class TranscriptCloudTests(StandIns standIns) : IDisposable
     [Fact]
     public async Task A_tracked_session_that_got_no_caption_sends_nothing_and_reports_no_failure()
     {
-        var (options, token, userId) = await SignInAsync();
-        using var cloud = new TranscriptCloud(folder);
         var statuses = new List<string>();
-        cloud.Status += statuses.Add;
-        cloud.SetAccount(options, token, userId);
-        cloud.SetEnabled(true);
+        using var cloud = await EnabledCloudAsync(statuses);
         await using var journal = new TranscriptJournal(Path.Combine(folder, "journal"));
         var ended = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         journal.SessionEnded += id => ended.TrySetResult(id);
@@ -107,10 +110,7 @@ public sealed class TranscriptCloudTests(StandIns standIns) : IDisposable
     [Fact]
     public async Task Turning_backup_off_drops_pending_uploads_and_a_copy_over_2_MB_is_refused()
     {
-        var (options, token, userId) = await SignInAsync();
-        using var cloud = new TranscriptCloud(folder);
-        cloud.SetAccount(options, token, userId);
-        cloud.SetEnabled(true);
+        using var cloud = await EnabledCloudAsync([]);
         await using var journal = new TranscriptJournal(Path.Combine(folder, "journal"));
 
         var session = await SessionAsync(journal, cloud, _ => cloud.SetEnabled(false));
