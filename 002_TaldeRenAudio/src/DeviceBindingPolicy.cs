@@ -35,9 +35,9 @@ public static class DeviceBindingPolicy
         AudioDevice? preferredOutput = automatic ? null : playback.FirstOrDefault(d => d.Id == savedOutput);
         var output = preferredOutput ?? VbCable.FindPlayback(playback);
 
-        // OutputFallback is true only in manual mode when a saved output Id finds no match, even
-        // if VbCable.FindPlayback supplies a device.
-        return new(microphone, output, !automatic && savedMicrophone is not null && microphone is null,
+        // Each fallback is true only in manual mode when a saved Id finds no match, even if a
+        // physical microphone or VbCable.FindPlayback supplies a device.
+        return new(microphone, output, !automatic && savedMicrophone is not null && microphone?.Id != savedMicrophone,
             !automatic && savedOutput is not null && preferredOutput is null);
     }
 }

@@ -125,9 +125,12 @@ public class DeviceBindingTests
     [Fact]
     public void ManualFallsBackWhenSavedDevicesAreGoneAndNeverPicksTheCableRecordingEnd()
     {
-        // A saved CABLE Output microphone is never used; a physical one replaces it.
+        // A saved CABLE Output microphone is never used; a physical one replaces it and is reported.
         var binding = DeviceBindingPolicy.Resolve(Inputs, Outputs, null, automatic: false, "cable-rec", "gone");
-        Assert.Equal(new DeviceBinding(Realtek, CablePlayback, false, true), binding);
+        Assert.Equal(new DeviceBinding(Realtek, CablePlayback, true, true), binding);
+        // An unplugged saved microphone falls back to the system one and says so.
+        binding = DeviceBindingPolicy.Resolve(Inputs, Outputs, "mic2", automatic: false, "gone", "spk");
+        Assert.Equal(new DeviceBinding(Usb, Speakers, true, false), binding);
         // With only virtual inputs and no cable playback end, nothing is bound and both fall back.
         binding = DeviceBindingPolicy.Resolve([CableRecording, Voicemeeter], [Speakers], null, false, "gone", "gone");
         Assert.Equal(new DeviceBinding(null, null, true, true), binding);
