@@ -175,6 +175,7 @@ public partial class MainWindow : Window
                         registering ? code.Text.Trim() : null);
                     Environment.SetEnvironmentVariable(options.AccessTokenEnvironmentVariable, login.AccessToken);
                     SetTranscriptAccount(options, login.AccessToken, login.User?.Id);
+                    usageSummary = login.Usage is null ? null : UsageTime.Format(login.Usage.RemainingSeconds, login.Usage.LimitSeconds);
                     try
                     {
                         if (remember.IsChecked.GetValueOrDefault())
@@ -186,7 +187,6 @@ public partial class MainWindow : Window
                         validation.Text = "登录成功，但无法安全保存密码；请检查本机权限。";
                         return;
                     }
-                    usageSummary = login.Usage is null ? null : UsageTime.Format(login.Usage.RemainingSeconds, login.Usage.LimitSeconds);
                     password.Clear();
                     confirm.Clear();
                     if (dialog.IsLoaded) dialog.DialogResult = true;

@@ -40,6 +40,6 @@ public partial class MainWindow : Window
         }
     }
 
-    private sealed record VoiceChoice(int Id, string Label) { public override string ToString() { if (Label.StartsWith("flux-", StringComparison.Ordinal)) { var core = Label[5..Label.LastIndexOf('-')]; return core.Length is 0 ? Label : char.ToUpperInvariant(core[0]) + core[1..]; } return Label; } }
+    private sealed record VoiceChoice(int Id, string Label) { public override string ToString() { if (Label.StartsWith("flux-", StringComparison.Ordinal)) { var end = Label.LastIndexOf('-'); var core = Label[5..(end > 4 ? end : Label.Length)]; return core.Length is 0 ? Label : char.ToUpperInvariant(core[0]) + core[1..]; } return Label; } }
     private sealed record CaptionView(string Original, string Translated, string Direction);
 }

@@ -291,10 +291,10 @@ public partial class MainWindow : Window
         };
         // Runs after all three buttons are added, so the shared button style reaches each of them.
         foreach (var item in buttons.Children.OfType<Button>()) item.Style = (Style)FindResource(typeof(Button));
-        timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        var refresh = timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         timer.Tick += (_, _) => RefreshDeveloperStatistics();
-        // Stops the refresh timer when the window closes, then sends the performance report.
-        window.Closed += (_, _) => { timer.Stop(); SendPerformanceReportIfAuthenticated(); };
+        // Stops this window's own refresh timer when it closes, then sends the performance report.
+        window.Closed += (_, _) => { refresh.Stop(); SendPerformanceReportIfAuthenticated(); };
         window.Content = panel;
         // Fills the window once before the first one-second tick.
         RefreshDeveloperStatistics();

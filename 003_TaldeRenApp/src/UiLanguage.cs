@@ -223,9 +223,16 @@ public static class UiLanguage
 
         // Writing to a temporary file and then moving it over the target means an interrupted
         // write leaves the previous settings intact.
-        Directory.CreateDirectory(Path.GetDirectoryName(FileName)!);
-        File.WriteAllText(FileName + ".tmp", JsonSerializer.Serialize(preference));
-        File.Move(FileName + ".tmp", FileName, true);
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(FileName)!);
+            File.WriteAllText(FileName + ".tmp", JsonSerializer.Serialize(preference));
+            File.Move(FileName + ".tmp", FileName, true);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // 配置无法写入时，本次选择只在当前运行中生效，界面不能因此崩溃。
+        }
     }
 
     private sealed class Catalog
