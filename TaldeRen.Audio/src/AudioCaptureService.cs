@@ -128,7 +128,7 @@ public sealed class AudioProcessor
     readonly BufferedWaveProvider buffer;
     readonly ISampleProvider output;
     readonly int lookaheadMilliseconds;
-    readonly float[] samples = new float[320];
+    readonly float[] samples = new float[AudioFrame.Samples];
     long sequence;
     readonly DeveloperMetrics? metrics;
 
@@ -144,7 +144,7 @@ public sealed class AudioProcessor
         provider = new Downmix(provider);
         if (provider.WaveFormat.SampleRate != 48000)
             provider = new NAudio.Wave.SampleProviders.WdlResamplingSampleProvider(provider, 48000);
-        output = new NAudio.Wave.SampleProviders.WdlResamplingSampleProvider(provider, 16000);
+        output = new NAudio.Wave.SampleProviders.WdlResamplingSampleProvider(provider, AudioFrame.SampleRate);
     }
 
     /// <summary>
@@ -161,7 +161,7 @@ public sealed class AudioProcessor
             var started = Stopwatch.GetTimestamp();
             int read = output.Read(samples, 0, samples.Length);
             if (read != samples.Length) throw new InvalidOperationException("Unexpected short audio frame");
-            byte[] pcm = new byte[640];
+            byte[] pcm = new byte[AudioFrame.ByteCount];
             for (int i = 0; i < read; i++)
                 BinaryPrimitives.WriteInt16LittleEndian(pcm.AsSpan(i * 2), (short)Math.Clamp((int)(samples[i] * 32767), short.MinValue, short.MaxValue));
             metrics?.Observe("downmix_resample_pcm_frame", Stopwatch.GetElapsedTime(started).TotalMilliseconds);

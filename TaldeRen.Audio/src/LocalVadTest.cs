@@ -24,7 +24,7 @@ public static class LocalVadTest
         ISampleProvider provider=reader;
         if(provider.WaveFormat.Channels==2)provider=new StereoToMonoSampleProvider(provider);
         if(provider.WaveFormat.Channels!=1)throw new ArgumentException("请选择单声道或双声道音频");
-        if(provider.WaveFormat.SampleRate!=16000)provider=new WdlResamplingSampleProvider(provider,16000);
+        if(provider.WaveFormat.SampleRate!=AudioFrame.SampleRate)provider=new WdlResamplingSampleProvider(provider,AudioFrame.SampleRate);
         var filter=new SilenceFilter(true);
         var pending=new Queue<(long Sequence,double Energy)>();
         long index=0,totalFrames=0;double totalEnergy=0,keptEnergy=0;int nonzeroRemoved=0;
@@ -47,9 +47,9 @@ public static class LocalVadTest
         }
         var sw=Stopwatch.StartNew();
         // 640 bytes is 320 samples, or 20 ms, so 100 frames give 2 s.
-        var silence=new byte[640];for(var i=0;i<100;i++)Push(silence);
-        var buffer=new float[320];int n;
-        while((n=provider.Read(buffer,0,320))>0)
+        var silence=new byte[AudioFrame.ByteCount];for(var i=0;i<100;i++)Push(silence);
+        var buffer=new float[AudioFrame.Samples];int n;
+        while((n=provider.Read(buffer,0,AudioFrame.Samples))>0)
         {
             var pcm=new byte[n*2];
             // Samples are scaled and clamped, so 1.0 becomes 32767 and -1.5 becomes -32768.

@@ -9,7 +9,7 @@ namespace TaldeRen.Core;
 /// <summary>默认的本地能量门限；没有发声时不会向服务端发送 PCM。</summary>
 public sealed class EnergyVad(double threshold = 0.008) : IVoiceActivityDetector
 {
-    private double value = threshold;
+    private double threshold = threshold;
     public bool IsSpeech(AudioFrame frame)
     {
         var sum = 0.0;
@@ -19,6 +19,6 @@ public sealed class EnergyVad(double threshold = 0.008) : IVoiceActivityDetector
             sum += v * v;
         }
         // The length check runs first, so an empty frame returns false without evaluating 0/0.
-        return frame.Pcm.Length != 0 && Math.Sqrt(sum / (frame.Pcm.Length / 2)) >= value;
+        return frame.Pcm.Length != 0 && Math.Sqrt(sum / (frame.Pcm.Length / 2)) >= threshold;
     }
 }

@@ -78,19 +78,19 @@ public static class Glossaries
             {
                 // General pairs use key/value and allow values up to 2000 characters, while
                 // translation_terms use source/target capped at 256.
-                var ka = key == "general" ? "key" : "source";
-                var va = key == "general" ? "value" : "target";
+                var keyField = key == "general" ? "key" : "source";
+                var valueField = key == "general" ? "value" : "target";
                 List<Dictionary<string, string>> pairs = [];
                 HashSet<string> seen = [];
                 foreach (var e in value.EnumerateArray())
                 {
-                    if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty(ka, out var a) || !e.TryGetProperty(va, out var b))
+                    if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty(keyField, out var a) || !e.TryGetProperty(valueField, out var b))
                         throw new ArgumentException("术语表词对格式无效。");
-                    var sa = Text(a, 256); var sb = Text(b, key == "general" ? 2000 : 256);
+                    var keyText = Text(a, 256); var valueText = Text(b, key == "general" ? 2000 : 256);
                     // Duplicates are found on the trimmed first field with a case-sensitive
                     // comparison, so "Go" and "go" both pass.
-                    if (!seen.Add(sa)) throw new ArgumentException("术语表包含重复词条，请合并后导入。");
-                    pairs.Add(new Dictionary<string, string> { [ka] = sa, [va] = sb });
+                    if (!seen.Add(keyText)) throw new ArgumentException("术语表包含重复词条，请合并后导入。");
+                    pairs.Add(new Dictionary<string, string> { [keyField] = keyText, [valueField] = valueText });
                 }
                 result[key] = pairs;
             }
