@@ -91,7 +91,7 @@ public sealed class SonioxAsrProvider : IStreamingAsrProvider, IAsyncDisposable
     public async Task SendAsync(AudioFrame frame, bool isSpeech, CancellationToken token)
     {
         // 640 bytes is 16 000 samples/s × 0.02 s × 2 bytes for one channel.
-        if (frame.Pcm.Length != 640) throw new ArgumentException("Soniox expects 16kHz mono PCM16 20ms frames");
+        if (frame.Pcm.Length != AudioFrame.ByteCount) throw new ArgumentException("Soniox expects 16kHz mono PCM16 20ms frames");
         // Awaiting a finished loop rethrows its error, such as a quota ServiceAccessException. If
         // the loop ended normally, the IOException reports the closed connection.
         if (receiver is { IsCompleted: true }) { await receiver; throw new IOException("Soniox 识别连接已结束。"); }

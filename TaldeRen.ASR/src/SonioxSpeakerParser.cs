@@ -80,11 +80,11 @@ public sealed class SonioxSpeakerParser
         var output = new List<Transcript>();
         foreach (var run in source)
         {
-            var item = queues.TryGetValue(run.Speaker, out var q) && q.Count > 0 ? q.Dequeue().Text : null;
+            var translation = queues.TryGetValue(run.Speaker, out var q) && q.Count > 0 ? q.Dequeue().Text : null;
             // Text already in the target language serves as its own translation.
-            if (item is null && (run.Language ?? fallback) == target) item = run.Text;
-            if (final && item is null && !force) return [];
-            output.Add(Make(run, item ?? "", final));
+            if (translation is null && (run.Language ?? fallback) == target) translation = run.Text;
+            if (final && translation is null && !force) return [];
+            output.Add(Make(run, translation ?? "", final));
         }
         // Non-final renders show only the newest run as provisional text.
         return final ? output : [output[^1]];
@@ -99,12 +99,12 @@ public sealed class SonioxSpeakerParser
             foreach (var token in tokens.EnumerateArray())
             {
                 var text = token.GetProperty("text").GetString() ?? "";
-                var final = token.TryGetProperty("is_final", out var value) && value.GetBoolean();
+                var final = token.TryGetProperty("is_final", out var isFinal) && isFinal.GetBoolean();
                 if (text is "<end>" or "<fin>") { if (final) Flush(); continue; }
                 if (text.StartsWith('<') && text.EndsWith('>')) continue;
                 var translated = token.TryGetProperty("translation_status", out var status) && status.GetString() == "translation";
-                var language = token.TryGetProperty(translated ? "source_language" : "language", out var value2)
-                    ? DeepgramTranscriptParser.NormalizeLanguage(value2.GetString()) : fallback;
+                var language = token.TryGetProperty(translated ? "source_language" : "language", out var languageCode)
+                    ? DeepgramTranscriptParser.NormalizeLanguage(languageCode.GetString()) : fallback;
                 Append(final ? translated ? translations : originals : translated ? translatedDraft : draft,
                     new(Speaker(token), text, language));
                 // Exceeding 2000 characters on either side or 128 runs in total throws, bounding

@@ -36,7 +36,7 @@ public sealed class SonioxTranscriptParser(string targetLanguage, string? fallba
             foreach (var token in tokens.EnumerateArray())
             {
                 var text = token.GetProperty("text").GetString() ?? "";
-                var final = token.TryGetProperty("is_final", out var sentence) && sentence.GetBoolean();
+                var final = token.TryGetProperty("is_final", out var isFinal) && isFinal.GetBoolean();
                 // Only a final marker flushes. A non-final marker is dropped, like the other
                 // bracketed markers.
                 if (text is "<end>" or "<fin>")
@@ -45,8 +45,8 @@ public sealed class SonioxTranscriptParser(string targetLanguage, string? fallba
                     continue;
                 }
                 if (text.StartsWith('<') && text.EndsWith('>')) continue;
-                var isTranslation = (token.TryGetProperty("translation_status", out var translation)
-                    ? translation.GetString() : null) == "translation";
+                var isTranslation = (token.TryGetProperty("translation_status", out var status)
+                    ? status.GetString() : null) == "translation";
                 // Final text goes to the buffers shared across messages, and non-final text to
                 // this message's builders. The 2 000-character check applies to whichever builder
                 // receives the text.

@@ -11,7 +11,7 @@ namespace TaldeRen.ASR;
 
 public sealed class SonioxTtsParser(string streamId)
 {
-    string target = streamId;
+    string streamId = streamId;
     int bytes;
     byte? pending;
     bool audioEnded;
@@ -20,7 +20,7 @@ public sealed class SonioxTtsParser(string streamId)
     {
         SonioxProtocol.CheckError(message);
         // Rejects messages tagged with another stream id; messages without an id are accepted.
-        if (message.TryGetProperty("stream_id", out var id) && id.GetString() != target) throw new IOException("Soniox 合成轮次不匹配。");
+        if (message.TryGetProperty("stream_id", out var id) && id.GetString() != streamId) throw new IOException("Soniox 合成轮次不匹配。");
         var output = new List<SynthesizedAudio>();
         if (message.TryGetProperty("audio", out var audio) && audio.ValueKind == JsonValueKind.String && audio.GetString() is { Length: > 0 } encoded)
         {
@@ -29,16 +29,16 @@ public sealed class SonioxTtsParser(string streamId)
             bytes += chunk.Length;
             if (bytes > 2_880_000) throw new IOException("Soniox 合成超过 60 秒缓冲上限。");
             long timestamp = Stopwatch.GetTimestamp();
-            var values = new byte[chunk.Length + (pending is null ? 0 : 1)];
+            var pcm = new byte[chunk.Length + (pending is null ? 0 : 1)];
             int start = 0;
-            if (pending is { } previous) { values[0] = previous; start = 1; }
-            chunk.CopyTo(values, start);
+            if (pending is { } previous) { pcm[0] = previous; start = 1; }
+            chunk.CopyTo(pcm, start);
             // Example: a pending byte plus a 7-byte chunk makes 8 bytes, all complete; a 7-byte
             // chunk alone sends 6 and keeps the last byte.
-            int complete = values.Length & ~1;
-            pending = complete != values.Length ? values[^1] : null;
+            int complete = pcm.Length & ~1;
+            pending = complete != pcm.Length ? pcm[^1] : null;
             for (int offset = 0; offset < complete; offset += 3840)
-                output.Add(new(values.AsSpan(offset, Math.Min(3840, complete - offset)).ToArray(), 24_000){ ReceivedTimestamp = timestamp });
+                output.Add(new(pcm.AsSpan(offset, Math.Min(3840, complete - offset)).ToArray(), 24_000){ ReceivedTimestamp = timestamp });
         }
         if (message.TryGetProperty("audio_end", out var ended) && ended.GetBoolean()) audioEnded = true;
         if (message.TryGetProperty("terminated", out var terminated) && terminated.GetBoolean())
