@@ -109,19 +109,19 @@ public partial class MainWindow : Window
             FontFamily = FontFamily
         };
         WindowAppearance.FrameDialog(dialog, "登录与注册");
-        var canceled = CancellationTokenSource.CreateLinkedTokenSource(serviceAccountLifetime.Token);
+        var cancellation = CancellationTokenSource.CreateLinkedTokenSource(serviceAccountLifetime.Token);
         try
         {
-            dialog.Closed += (_, _) => canceled.Cancel();
+            dialog.Closed += (_, _) => cancellation.Cancel();
             sendCode.Click += async (_, _) =>
             {
                 sendCode.IsEnabled = false;
                 try
                 {
                     using var accounts = new UserAccountClient(options);
-                    await accounts.SendEmailCodeAsync(email.Text.Trim(), canceled.Token);
+                    await accounts.SendEmailCodeAsync(email.Text.Trim(), cancellation.Token);
                     validation.Text = "验证码已发送，请检查收件箱或垃圾邮件。";
-                    await Task.Delay(TimeSpan.FromSeconds(60), canceled.Token);
+                    await Task.Delay(TimeSpan.FromSeconds(60), cancellation.Token);
                 }
                 catch (OperationCanceledException) { }
                 catch (Exception)
@@ -170,7 +170,7 @@ public partial class MainWindow : Window
                         loginAccount,
                         loginPassword,
                         registering,
-                        canceled.Token,
+                        cancellation.Token,
                         registering ? email.Text.Trim() : null,
                         registering ? code.Text.Trim() : null);
                     Environment.SetEnvironmentVariable(options.AccessTokenEnvironmentVariable, login.AccessToken);
@@ -221,7 +221,7 @@ public partial class MainWindow : Window
                 try
                 {
                     using var accounts = new UserAccountClient(options);
-                    await accounts.LogoutAsync(canceled.Token);
+                    await accounts.LogoutAsync(cancellation.Token);
                 }
                 catch (Exception) { }
 
@@ -240,7 +240,7 @@ public partial class MainWindow : Window
         }
         finally
         {
-            canceled?.Dispose();
+            cancellation?.Dispose();
         }
     }
 

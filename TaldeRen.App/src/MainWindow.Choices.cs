@@ -15,7 +15,7 @@ namespace TaldeRen.App;
 
 public partial class MainWindow : Window
 {
-    private static long ReadInt64(string name, ref JsonElement c) => c.TryGetProperty(name, out var v) ? v.GetInt64() : 0L;
+    private static long ReadInt64(string name, ref JsonElement element) => element.TryGetProperty(name, out var value) ? value.GetInt64() : 0L;
 
     private void ToggleListenCommand() => ExecuteDesktopCommand("听译开关");
     private void GlobalListenCommand() => ExecuteDesktopCommand("全局听译");
@@ -34,9 +34,8 @@ public partial class MainWindow : Window
 
         public override string ToString()
         {
-            var definition = Definition;
-            if (definition is null) return UiLanguage.T("", null);
-            return definition.Id.StartsWith("cs2-", StringComparison.Ordinal) ? UiLanguage.T(definition.Name, null) : definition.Name;
+            if (Definition is null) return UiLanguage.T("", null);
+            return Definition.Id.StartsWith("cs2-", StringComparison.Ordinal) ? UiLanguage.T(Definition.Name, null) : Definition.Name;
         }
     }
 

@@ -41,13 +41,13 @@ public partial class MainWindow
         var gate = output is null ? null : new PlaybackGate();
         await using var engine = new SpeechTranslationEngine(options.Local, qwen, deepgram, soniox is null ? null : soniox with { Metrics = metrics }, output is not null);
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(token);
-        var journal = transcriptJournal.Begin();
-        transcriptCloud.Track(journal);
+        var sessionId = transcriptJournal.Begin();
+        transcriptCloud.Track(sessionId);
         activity.Start();
         try
         {
             var lane = StartSpeechLane(from, to, options, (writer, tok) => capture(new ObservedFrameWriter(writer, activity.Observe), tok),
-                engine, linked, history, partial, status, phraseLatency, frameLatency, listen, metrics, journal, output, true, gate, speaker);
+                engine, linked, history, partial, status, phraseLatency, frameLatency, listen, metrics, sessionId, output, true, gate, speaker);
             Task[] tasks = [lane.Capture, lane.Recognition, lane.Render];
             await Task.WhenAny(tasks);
             linked.Cancel();
@@ -56,7 +56,7 @@ public partial class MainWindow
         finally
         {
             linked.Cancel();
-            await transcriptJournal.EndAsync(journal);
+            await transcriptJournal.EndAsync(sessionId);
             if (output is IAsyncDisposable asyncOutput) await asyncOutput.DisposeAsync();
             else if (output is IDisposable disposable) disposable.Dispose();
         }

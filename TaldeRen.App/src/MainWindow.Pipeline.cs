@@ -44,7 +44,7 @@ public partial class MainWindow : Window
     /// drains it, and translations renders finals. The caller owns linked and must cancel it to
     /// stop all three. The returned runtime holds the tasks so the caller can await them. The
     /// history, partial, status and latency controls are per lane, while the overlay is shared
-    /// by both lanes. Every final result goes through Filter into the lane's journal session.
+    /// by both lanes. Every final result goes through AppendToJournal into the lane's journal session.
     /// </summary>
     private SpeechLaneRuntime StartSpeechLane(
         string source,
@@ -60,7 +60,7 @@ public partial class MainWindow : Window
         TextBlock frameLatency,
         bool isListeningLane,
         DeveloperMetrics metrics,
-        string journal,
+        string sessionId,
         IAudioOutput? output = null,
         bool revealFirstCaption = false,
         PlaybackGate? gate = null,
@@ -119,13 +119,13 @@ public partial class MainWindow : Window
             Dispatch(() => frameLatency.Text = $"帧排队 {timing.FrameQueue.TotalMilliseconds:F0} ms · ASR 单帧 {timing.FrameProcessing.TotalMilliseconds:F0} ms");
         }
         // Runs off the UI thread for every final result, so the journal keeps what the UI drops.
-        void Filter(TranslationResult result) => transcriptJournal.Append(journal, new TranscriptEntry(DateTimeOffset.Now,
+        void AppendToJournal(TranslationResult result) => transcriptJournal.Append(sessionId, new TranscriptEntry(DateTimeOffset.Now,
             isListeningLane ? "listen" : "speak", result.Original, result.Translated, result.Source, result.Target, result.SpeakerId));
         var translations = new TranslationWorker(engine, source, target, log, output, gate, speaker);
         // Subscribed before any worker starts, so timing from the first phrase is not missed.
         translations.Latency += ObserveTiming;
         translations.Status += (_, message) => Dispatch(() => status.Text = message);
-        translations.Translated += (_, result) => Filter(result);
+        translations.Translated += (_, result) => AppendToJournal(result);
         // The result callback runs on the translation worker's thread, so every control update
         // inside it is marshalled through Dispatch.
         translations.Translated += (_, result) => Dispatch(() =>
@@ -152,7 +152,7 @@ public partial class MainWindow : Window
         recognition.Latency += ObserveRecognitionTiming;
         // The timestamp is taken on the recognition thread so partial_dispatch_to_ui measures the
         // wait in the dispatcher queue.
-        recognition.Partial += (_, text) =>
+        recognition.Partial += (_, transcript) =>
         {
             (isListeningLane ? listenActivity : speakActivity).MarkText();
             var received = Stopwatch.GetTimestamp();
@@ -161,26 +161,26 @@ public partial class MainWindow : Window
                 metrics.Observe("partial_dispatch_to_ui", Stopwatch.GetElapsedTime(received).TotalMilliseconds);
                 // Composed as speaker prefix, then "[language] " only when the source is "auto",
                 // then the recognized text, then the translation on a new line when present.
-                partial.Text = SpeakerLabels.Prefix(text.SpeakerId) + (source == "auto" ? $"[{LanguageName(text.SourceLanguage)}] " : "") + text.Text +
-                    (string.IsNullOrWhiteSpace(text.Translation) ? "" : "\n" + text.Translation);
+                partial.Text = SpeakerLabels.Prefix(transcript.SpeakerId) + (source == "auto" ? $"[{LanguageName(transcript.SourceLanguage)}] " : "") + transcript.Text +
+                    (string.IsNullOrWhiteSpace(transcript.Translation) ? "" : "\n" + transcript.Translation);
                 // The overlay gets a single line: the translation if there is one, otherwise the
                 // original text.
-                subtitleOverlay?.PublishPartial(SpeakerLabels.Prefix(text.SpeakerId) + (string.IsNullOrWhiteSpace(text.Translation) ? text.Text : text.Translation), !isListeningLane);
+                subtitleOverlay?.PublishPartial(SpeakerLabels.Prefix(transcript.SpeakerId) + (string.IsNullOrWhiteSpace(transcript.Translation) ? transcript.Text : transcript.Translation), !isListeningLane);
             });
         };
-        recognition.Final += (_, text) =>
+        recognition.Final += (_, transcript) =>
         {
             (isListeningLane ? listenActivity : speakActivity).MarkText();
             // The "Mock" provider skips the translation worker entirely. Its placeholder result
-            // still goes through Filter, but it updates only the history list, not the live
+            // still goes through AppendToJournal, but it updates only the history list, not the live
             // caption or the overlay.
             if (options.Provider == "Mock")
             {
-                var result = new TranslationResult(text.Text, "[Mock] 此模式不执行翻译", source, target);
-                Filter(result);
+                var result = new TranslationResult(transcript.Text, "[Mock] 此模式不执行翻译", source, target);
+                AppendToJournal(result);
                 Dispatch(() => AddCaption(history, result));
             }
-            else translations.Enqueue(text);
+            else translations.Enqueue(transcript);
         };
         recognition.Status += (_, message) =>
         {
@@ -189,7 +189,7 @@ public partial class MainWindow : Window
         };
         // All three tasks start as soon as the runtime is built. Start order does not matter,
         // because the channel buffers frames until the recognition task reads them.
-        var lane = new SpeechLaneRuntime
+        return new SpeechLaneRuntime
         {
             Queue = queue,
             Recognizer = recognition,
@@ -199,7 +199,6 @@ public partial class MainWindow : Window
             Recognition = Task.Run(() => recognition.RunAsync(queue.Reader, linked.Token)),
             Render = Task.Run(() => translations.RunAsync(linked.Token)),
         };
-        return lane;
     }
 
     /// <summary>
@@ -411,16 +410,16 @@ public partial class MainWindow : Window
             // Each lane's Report() is parsed as JSON with "stages", "analysis" and "counters"
             // objects. The text box shows the raw reports, and the grid and summary are built from
             // the parsed values.
-            foreach (var lane in new[] { ("听译", listenMetrics), ("说话", speakMetrics) })
+            foreach (var lane in new[] { (Name: "听译", Metrics: listenMetrics), (Name: "说话", Metrics: speakMetrics) })
             {
-                using var document = JsonDocument.Parse(lane.Item2.Report());
+                using var document = JsonDocument.Parse(lane.Metrics.Report());
                 var root = document.RootElement;
                 foreach (var stage in root.GetProperty("stages").EnumerateObject())
                 {
                     var value = stage.Value;
                     rows.Add(new
                     {
-                        Stage = lane.Item1 + " · " + StageLabel(stage.Name),
+                        Stage = lane.Name + " · " + StageLabel(stage.Name),
                         Count = value.GetProperty("count").GetInt32(),
                         Mean = value.GetProperty("meanMs").GetDouble().ToString("F1"),
                         P50 = value.GetProperty("p50Ms").GetDouble().ToString("F1"),
@@ -428,14 +427,14 @@ public partial class MainWindow : Window
                         Max = value.GetProperty("maxMs").GetDouble().ToString("F1")
                     });
                 }
-                foreach (var message in root.GetProperty("analysis").EnumerateArray()) analysis.Add(lane.Item1 + "：" + message.GetString());
+                foreach (var message in root.GetProperty("analysis").EnumerateArray()) analysis.Add(lane.Name + "：" + message.GetString());
                 var counters = root.GetProperty("counters");
                 // Missing counters read as 0, so a lane that never recorded reconnects still
                 // prints a line.
-                double C(string name) => counters.TryGetProperty(name, out var value) ? value.GetDouble() : 0;
+                double Counter(string name) => counters.TryGetProperty(name, out var value) ? value.GetDouble() : 0;
                 // Counters are in milliseconds and are shown in seconds; for example
                 // captured_audio_ms 12500 prints "12.50s".
-                analysis.Add($"{lane.Item1}：采集{C("captured_audio_ms") / 1000:F2}s / 发送{C("sent_audio_ms") / 1000:F2}s / 过滤{C("filtered_audio_ms") / 1000:F2}s；重连{C("reconnects"):F0}次，帧队列丢帧{C("frame_queue_dropped"):F0}。");
+                analysis.Add($"{lane.Name}：采集{Counter("captured_audio_ms") / 1000:F2}s / 发送{Counter("sent_audio_ms") / 1000:F2}s / 过滤{Counter("filtered_audio_ms") / 1000:F2}s；重连{Counter("reconnects"):F0}次，帧队列丢帧{Counter("frame_queue_dropped"):F0}。");
             }
             table.ItemsSource = rows;
             // Only the first nine analysis lines are shown, so later entries are cut.
@@ -443,7 +442,7 @@ public partial class MainWindow : Window
         }
         // Writes both lanes' current reports as one JSON object with "listening" and "speaking"
         // properties. Any failure is shown in a message box instead of closing the window.
-        void Export(object? s, RoutedEventArgs ev)
+        void Export(object? _, RoutedEventArgs ev)
         {
             try
             {
@@ -474,16 +473,16 @@ public partial class MainWindow : Window
             replay.IsEnabled = false;
             try
             {
-                var r = await Task.Run(() => LocalVadTest.Run(dialog.FileName));
-                SwinMessageBox.Show(window, JsonSerializer.Serialize(r, new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }), "离线 VAD 测试结果");
+                var result = await Task.Run(() => LocalVadTest.Run(dialog.FileName));
+                SwinMessageBox.Show(window, JsonSerializer.Serialize(result, new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }), "离线 VAD 测试结果");
                 var save = new Microsoft.Win32.SaveFileDialog { Filter = "WAV|*.wav", FileName = "vad-filtered.wav", Title = "保存过滤后音频用于试听对照" };
                 if (save.ShowDialog(window) != true) return;
                 // FilteredPcm is written as 16 kHz, 16-bit mono, so the result's bytes must
                 // already be in that format to play back correctly.
-                using (var writer = new WaveFileWriter(save.FileName, new WaveFormat(16000, 16, 1))) writer.Write(r.FilteredPcm, 0, r.FilteredPcm.Length);
+                using (var writer = new WaveFileWriter(save.FileName, new WaveFormat(AudioFrame.SampleRate, 16, 1))) writer.Write(result.FilteredPcm, 0, result.FilteredPcm.Length);
                 // The same result is also saved as JSON next to the WAV, using its file name plus
                 // ".json".
-                File.WriteAllText(save.FileName + ".json", JsonSerializer.Serialize(r));
+                File.WriteAllText(save.FileName + ".json", JsonSerializer.Serialize(result));
             }
             catch (Exception ex) { SwinMessageBox.Show(window, "本地测试失败：" + ex.Message); }
             finally { replay.IsEnabled = true; }

@@ -35,7 +35,7 @@ public partial class MainWindow
             if (speaking is null && !TryRefreshDeviceBindings()) return;
             if (listen && ListenSource.SelectedIndex == 0 && ProcessBox.SelectedItem is ProcessChoice choice)
             {
-                try { using Process operationalProcess = Process.GetProcessById(choice.Id); if (operationalProcess.HasExited) throw new ArgumentException(); }
+                try { using Process process = Process.GetProcessById(choice.Id); if (process.HasExited) throw new ArgumentException(); }
                 catch (ArgumentException)
                 {
                     status.Text = UiLanguage.T("选中的进程已关闭，请重新选择", "Selected process closed; choose another");

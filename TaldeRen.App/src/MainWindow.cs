@@ -330,13 +330,13 @@ namespace TaldeRen.App {
                     device = "Deepgram 在线";
                 }
             } else if (qwen != null) {
-                var translator = new QwenTtsClient(qwen);
+                var client = new QwenTtsClient(qwen);
                 try {
-                    audio = await Task.Run(() => translator.SynthesizeAsync(text, language, token), token);
+                    audio = await Task.Run(() => client.SynthesizeAsync(text, language, token), token);
                     elapsed = Stopwatch.GetElapsedTime(started);
-                    device = translator.Device ?? "unknown";
+                    device = client.Device ?? "unknown";
                 } finally {
-                    await translator.DisposeAsync();
+                    await client.DisposeAsync();
                 }
             } else {
                 await using var translator = new LocalTranslationEngine(local);

@@ -85,10 +85,10 @@ public sealed class TranscriptCloud : IDisposable
         if (options is null || string.IsNullOrEmpty(token) || string.IsNullOrEmpty(userId)) return;
         // The scope is the uppercase hex SHA-256 of the broker base URI, a newline and the user
         // id, so the same user id on another broker gets a separate marker file.
-        var account = System.Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(options.BrokerEndpoint("").AbsoluteUri + "\n" + userId)));
-        identity = new Identity(options, token, account);
+        var scope = System.Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(options.BrokerEndpoint("").AbsoluteUri + "\n" + userId)));
+        identity = new Identity(options, token, scope);
         // Backup stays on across restarts only if this scope's marker file exists.
-        Enabled = File.Exists(Path.Combine(preferences, account + ".enabled"));
+        Enabled = File.Exists(Path.Combine(preferences, scope + ".enabled"));
     }
 
     public void SetEnabled(bool enabled)

@@ -103,8 +103,8 @@ public static class UiLanguage
         // T("X") + " · " + T("实时估算").
         if (text.EndsWith(" · 实时估算", StringComparison.Ordinal))
         {
-            var translatedBase = text[..^" · 实时估算".Length];
-            return $"{T(translatedBase, locale)} · {T("实时估算", locale)}";
+            var baseText = text[..^" · 实时估算".Length];
+            return $"{T(baseText, locale)} · {T("实时估算", locale)}";
         }
 
         // For "本月可用 12分05秒 / 60分00秒" the groups are 12, 05, 60 and 00, which are formatted into
@@ -140,20 +140,20 @@ public static class UiLanguage
         // Unknown text serves as its own key; a locale missing from a message falls back to its en
         // entry.
         var source = Strings.index.GetValueOrDefault(text, text);
-        if (Strings.messages.TryGetValue(source, out var by))
-            return by.GetValueOrDefault(locale ?? Locale, by["en"]);
+        if (Strings.messages.TryGetValue(source, out var byLocale))
+            return byLocale.GetValueOrDefault(locale ?? Locale, byLocale["en"]);
         // Text listed in the index whose key has no messages row returns the canonical key rather
         // than the input.
         if (Strings.index.ContainsKey(text))
             return source;
 
         // 真实界面文案带状态符号和前导空格；只在完整文案缺失时翻译最长尾部。
-        var standard = text.TrimStart('▶', '■', 'Ⅱ', '≋', '♬', '⚙', '◫', ' ', '\u3000');
-        if (standard != text)
+        var tail = text.TrimStart('▶', '■', 'Ⅱ', '≋', '♬', '⚙', '◫', ' ', '\u3000');
+        if (tail != text)
         {
-            var translated = T(standard, locale);
-            if (translated != standard)
-                return text[..^standard.Length] + translated;
+            var translated = T(tail, locale);
+            if (translated != tail)
+                return text[..^tail.Length] + translated;
         }
         return text;
     }

@@ -74,8 +74,8 @@ internal static class WindowAppearance
             && checkForeground.Color is { R: > 220, G: > 220, B: > 220 })
             check.Foreground = new SolidColorBrush(Color.FromRgb(55, 48, 67));
 
-        var children = VisualTreeHelper.GetChildrenCount(element);
-        for (var i = 0; i < children; i++) RecolorLabels(VisualTreeHelper.GetChild(element, i));
+        var childCount = VisualTreeHelper.GetChildrenCount(element);
+        for (var i = 0; i < childCount; i++) RecolorLabels(VisualTreeHelper.GetChild(element, i));
     }
 
     public static void Apply(Window window, double captionHeight = 36)
